@@ -97,7 +97,7 @@ public static class SettingsStore
         d.GiftDecryptCorrectChance = NormalizeChance(d.GiftDecryptCorrectChance);
         d.LikeDecryptCorrectChance = NormalizeChance(d.LikeDecryptCorrectChance);
         d.ChatDecryptCorrectChance = NormalizeChance(d.ChatDecryptCorrectChance);
-        d.DecryptAnimationSpeedMultiplier = Math.Clamp(d.DecryptAnimationSpeedMultiplier <= 0f ? 1f : d.DecryptAnimationSpeedMultiplier, 0.5f, 3f);
+        d.DecryptAnimationSpeedMultiplier = Math.Min(Math.Max(d.DecryptAnimationSpeedMultiplier <= 0f ? 1f : d.DecryptAnimationSpeedMultiplier, 0.5f), 3f);
     }
 
     private static float NormalizeChance(float value)
@@ -107,10 +107,10 @@ public static class SettingsStore
         if (value > 1f)
         {
             if (value <= 3f) return 0.40f;
-            if (value <= 100f) return Math.Clamp(value / 100f, 0.01f, 1f);
+            if (value <= 100f) return Math.Min(Math.Max(value / 100f, 0.01f), 1f);
             return 0.40f;
         }
-        return Math.Clamp(value, 0.01f, 1f);
+        return Math.Min(Math.Max(value, 0.01f), 1f);
     }
 
     public static void Save(SettingsData data)
