@@ -234,7 +234,7 @@ namespace DecipheringMaster.View
             return true;
         }
 
-        public void PlayDecryptionSuccess(System.Action onComplete)
+        public void PlayDecryptionSuccess(System.Action onComplete = null)
         {
             EnsureAudioSources();
             EnsureDecryptionClips();

@@ -126,13 +126,13 @@ namespace DecipheringMaster.View
                 _board,
                 new LetterPasswordGenerator(random),
                 random,
-                catalog: catalog,
+                itemCatalog: catalog,
                 giftTable: giftTable,
                 revealSelector: CreateRevealSelector(random),
-                itemKindAllowed: kindAvailability,
-                rebuildBoardForBonusSet: createBoard,
-                shouldForceNextLimitedSpawn: () => _limitedItemCooldownStore.ShouldForcePitySpawn(),
-                onLimitedSpawnResult: spawned =>
+                limitedItemCanAppear: kindAvailability,
+                boardFactory: createBoard,
+                shouldGuaranteeLimitedSpawn: () => _limitedItemCooldownStore.ShouldForcePitySpawn(),
+                recordLimitedBoardSpawn: spawned =>
                     _limitedItemCooldownStore.RecordLimitedBoardSpawn(spawned));
             // 抽奖前重新读取设置文件,确保礼物次数与概率和 settings.json 一致。
             _controller.RefreshGiftTableBeforeHandle = ForceRefreshGiftTableBeforeGift;

@@ -75,8 +75,8 @@ namespace DecipheringMaster.View
         {
             switch (kind)
             {
-                case LimitedItemKind.OceanTearDiamond: return OceanTearKey;
-                case LimitedItemKind.HeartOfAfricaEmerald: return HeartOfAfricaKey;
+                case LimitedItemKind.OceanTear: return OceanTearKey;
+                case LimitedItemKind.HeartOfAfrica: return HeartOfAfricaKey;
                 default: return null;
             }
         }
