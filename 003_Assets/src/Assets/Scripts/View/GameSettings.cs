@@ -16,6 +16,12 @@ namespace DecipheringMaster.View
     {
         private static SettingsFile _data = new SettingsFile();
 
+        /// <summary>首次使用时读取一次(菜单场景的组件在 GameInstaller 之前就会读设置)。</summary>
+        static GameSettings()
+        {
+            Reload();
+        }
+
         public static string FilePath => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DecipheringMaster", "settings.json");
 

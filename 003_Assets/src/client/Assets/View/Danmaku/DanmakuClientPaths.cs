@@ -50,12 +50,6 @@ namespace DecipheringMaster.View
             var dataParent = Path.GetDirectoryName(Application.dataPath);
             if (!string.IsNullOrEmpty(dataParent))
             {
-                var outer = Path.GetDirectoryName(dataParent);
-                if (!string.IsNullOrEmpty(outer))
-                {
-                    return outer;
-                }
-
                 return dataParent;
             }
 
