@@ -71,7 +71,7 @@ public sealed class MessagingJobTests
         writer.WriteLine("AUTH|douyin_id=88001");
         writer.WriteLine("这行不是弹幕");
         writer.WriteLine("【聊天msg】[2]乙: " + controller.GetSlotLetter(0));
-        PumpUntil(tcp, () => started.Count == 1);
+        PumpUntil(tcp, () => started.Count == 1 && unparsed.Count == 1);
         Assert.Equal("88001", douyinId);
         Assert.Equal(new[] { "这行不是弹幕" }, unparsed);
         Assert.Equal("2", started[0].Sender.UserId);

@@ -22,8 +22,9 @@ public sealed class GameHost : IDisposable
     private readonly StringWriter _log = new StringWriter();
 
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "dm-game-" + Guid.NewGuid().ToString("N"));
-    public int ListenPort { get; } = FreePort();
-    public int ControlPort { get; } = FreePort();
+    /// <summary>WriteSettings 写入的端口；改成另一个空闲端口再 WriteSettings 即可让游戏换端口监听。</summary>
+    public int ListenPort { get; set; } = FreePort();
+    public int ControlPort { get; set; } = FreePort();
     public string SettingsDir => Path.Combine(Root, "data", "DecipheringMaster");
     public string SettingsPath => Path.Combine(SettingsDir, "settings.json");
     /// <summary>采集端目录：放了一个占位 exe（不会启动），gifts.json、protocol.txt、avatars/ 写在这里。</summary>
@@ -61,10 +62,19 @@ public sealed class GameHost : IDisposable
         return Installer;
     }
 
-    /// <summary>像玩家退出那样销毁所有对象并保存 PlayerPrefs。</summary>
+    /// <summary>菜单场景（没有 GameInstaller 去 Reload）：像新进程首次使用那样读取设置后载入。</summary>
+    public void StartMenu()
+    {
+        GameSettings.Reload();
+        Scenes.LoadMenu();
+        RunFrames(3);
+    }
+
+    /// <summary>像玩家退出那样销毁所有对象并保存 PlayerPrefs；下次启动像新进程那样从文件读回。</summary>
     public void QuitGame()
     {
         Engine.Quit();
+        PlayerPrefs.FilePath = PlayerPrefs.FilePath;
     }
 
     public void RunFrames(int count)
@@ -125,7 +135,7 @@ public sealed class GameHost : IDisposable
         }
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -10,7 +10,7 @@ namespace DecipheringMaster.View
     /// 因此真正的本地 TCP 监听可由本组件在玩耍前按需创建。
     /// </summary>
     [DisallowMultipleComponent]
-    public sealed class ClientLiveBootstrap : MonoBehaviour
+    public sealed class ClientLiveBootstrap : MonoBehaviour, ILiveMessageSource
     {
         private static ClientLiveBootstrap _instance;
         private TcpLiveMessageSource _tcpSource;
@@ -25,6 +25,9 @@ namespace DecipheringMaster.View
         public TcpLiveMessageSource TcpSource => _tcpSource;
         public ThrottledLikeSource LikeThrottle => _likeThrottle;
         public LocalLicenseGate LicenseGate => _licenseGate;
+
+        /// <summary>授权门放行的直播消息；换端口重建监听后仍由同一对象转发。</summary>
+        public event Action<LiveMessage> MessageReceived;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void AutoCreate()
@@ -72,7 +75,8 @@ namespace DecipheringMaster.View
             }
 
             _instance.EnsureListening();
-            return _instance.EnsureAuthorizedSource();
+            _instance.EnsureAuthorizedSource();
+            return _instance;
         }
 
         private void EnsureListening()
@@ -190,8 +194,9 @@ namespace DecipheringMaster.View
             }
 
             _settingsFileWriteUtc = writeTime;
-            var oldPort = GameSettings.ListenPort;
-            var oldControlPort = GameSettings.ControlPort;
+            // GameInstaller 可能已先重读设置，旧端口以当前监听为准。
+            var oldPort = _tcpSource != null ? _tcpSource.Port : GameSettings.ListenPort;
+            var oldControlPort = _controlServer != null ? _controlServer.Port : GameSettings.ControlPort;
             GameSettings.Reload();
 
             if (GameSettings.ListenPort != oldPort)
@@ -261,9 +266,15 @@ namespace DecipheringMaster.View
                 _authorizedSource = new AuthorizedLiveMessageSource(
                     _likeThrottle,
                     () => _licenseGate != null && _licenseGate.IsAuthorized);
+                _authorizedSource.MessageReceived += OnAuthorizedMessage;
             }
 
             return (ILiveMessageSource)_authorizedSource ?? _likeThrottle;
+        }
+
+        private void OnAuthorizedMessage(LiveMessage message)
+        {
+            MessageReceived?.Invoke(message);
         }
 
         private void ResetAuthorizedSource()

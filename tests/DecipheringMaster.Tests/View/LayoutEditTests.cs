@@ -1,0 +1,56 @@
+using DecipheringMaster.View;
+using UnityEngine;
+using Xunit;
+
+namespace DecipheringMaster.Tests.View;
+
+/// <summary>鼠标拖动礼物说明 / 排行榜 / 棋盘面板：移动、右键复位，布局存进 PlayerPrefs，重启后读回。</summary>
+public sealed class LayoutEditTests
+{
+    [Theory]
+    [InlineData(LayoutAuthoring.Guide)]
+    [InlineData(LayoutAuthoring.Leaderboard)]
+    [InlineData(LayoutAuthoring.Board)]
+    public void DraggedPanelMovesAndComesBackAfterARestartRightClickResetsIt(string key)
+    {
+        using var host = new GameHost();
+        host.StartGame();
+        var home = Panel(key);
+        var move = new Vector2(-40f, 120f);
+        Mouse(EventType.MouseDown, home.center, 0);
+        Mouse(EventType.MouseDrag, home.center + move * 0.5f, 0);
+        Mouse(EventType.MouseDrag, home.center + move, 0);
+        Mouse(EventType.MouseUp, home.center + move, 0);
+        host.RunFrames(1);
+        var moved = new Rect(home.x + move.x, home.y + move.y, home.width, home.height);
+        Near(moved, Panel(key));
+
+        host.QuitGame();
+        host.StartGame();
+        Near(moved, Panel(key));
+
+        Mouse(EventType.MouseDown, moved.center, 1);
+        host.RunFrames(1);
+        Near(home, Panel(key));
+        host.QuitGame();
+        host.StartGame();
+        Near(home, Panel(key));
+    }
+
+    private static Rect Panel(string key) => key switch
+    {
+        LayoutAuthoring.Guide => PortraitLayout.DecryptionGuidePanel(),
+        LayoutAuthoring.Leaderboard => PortraitLayout.LeaderboardPanel(),
+        _ => PortraitLayout.BoardArea(),
+    };
+
+    private static void Mouse(EventType type, Vector2 position, int button) =>
+        Engine.QueueMouseEvent(type, position, button, 1);
+
+    private static void Near(Rect expected, Rect actual)
+    {
+        Assert.True(Mathf.Abs(expected.x - actual.x) < 0.5f && Mathf.Abs(expected.y - actual.y) < 0.5f
+            && Mathf.Abs(expected.width - actual.width) < 0.5f && Mathf.Abs(expected.height - actual.height) < 0.5f,
+            $"expected {expected}, got {actual}");
+    }
+}
