@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: video. Nothing is decoded (texture stays null): Prepare reports on the next frame
 // whether the url's file exists, and Play reaches the loop point on the next frame (an error if the file is missing).
+using System;
 using System.IO;
 
 namespace UnityEngine.Video
@@ -59,27 +60,16 @@ namespace UnityEngine.Video
 
         public void Prepare()
         {
-            var request = ++_request;
-            var path = url;
-            Engine.NextFrame(() =>
-            {
-                if (request != _request || IsDestroyed)
-                {
-                    return;
-                }
-
-                if (File.Exists(path))
-                {
-                    prepareCompleted?.Invoke(this);
-                }
-                else
-                {
-                    errorReceived?.Invoke(this, "Cannot read file " + path);
-                }
-            });
+            OnNextFrame(() => prepareCompleted?.Invoke(this));
         }
 
         public void Play()
+        {
+            OnNextFrame(() => loopPointReached?.Invoke(this));
+        }
+
+        /// <summary>Next frame: the event when the url's file exists, else errorReceived; a later request cancels it.</summary>
+        private void OnNextFrame(Action whenFileExists)
         {
             var request = ++_request;
             var path = url;
@@ -92,7 +82,7 @@ namespace UnityEngine.Video
 
                 if (File.Exists(path))
                 {
-                    loopPointReached?.Invoke(this);
+                    whenFileExists();
                 }
                 else
                 {
