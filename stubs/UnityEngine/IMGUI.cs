@@ -9,7 +9,6 @@ namespace UnityEngine
         MouseUp = 1,
         MouseDrag = 3,
         Repaint = 7,
-        Layout = 8,
         Used = 12
     }
 
@@ -32,27 +31,20 @@ namespace UnityEngine
     {
         UpperLeft = 0,
         UpperCenter = 1,
-        UpperRight = 2,
         MiddleLeft = 3,
         MiddleCenter = 4,
         MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8
+        LowerCenter = 7
     }
 
     public enum FontStyle
     {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        BoldAndItalic = 3
+        Bold = 1
     }
 
     public enum TextClipping
     {
-        Overflow = 0,
-        Clip = 1
+        Overflow = 0
     }
 
     public enum ScaleMode

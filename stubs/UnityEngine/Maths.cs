@@ -21,7 +21,6 @@ namespace UnityEngine
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
 
         public static float Min(float a, float b) => a < b ? a : b;
-        public static int Min(int a, int b) => a < b ? a : b;
 
         public static float Min(params float[] values)
         {
@@ -36,17 +35,6 @@ namespace UnityEngine
 
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
-
-        public static float Max(params float[] values)
-        {
-            var result = values[0];
-            for (var i = 1; i < values.Length; i++)
-            {
-                if (values[i] > result) result = values[i];
-            }
-
-            return result;
-        }
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
@@ -81,7 +69,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Vector2 : IEquatable<Vector2>
+    public struct Vector2
     {
         public float x;
         public float y;
@@ -108,20 +96,13 @@ namespace UnityEngine
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
 
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-
-        public bool Equals(Vector2 other) => x == other.x && y == other.y;
-        public override bool Equals(object obj) => obj is Vector2 other && Equals(other);
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
     [Serializable]
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3
     {
         public float x;
         public float y;
@@ -141,11 +122,6 @@ namespace UnityEngine
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
 
         internal static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-
-        public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
-        public override bool Equals(object obj) => obj is Vector3 other && Equals(other);
-        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
     [Serializable]
@@ -178,7 +154,7 @@ namespace UnityEngine
             return qy * qx * qz;
         }
 
-        public Vector3 eulerAngles
+        internal Vector3 eulerAngles
         {
             get
             {
@@ -329,15 +305,13 @@ namespace UnityEngine
         }
 
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
-        public static bool operator ==(Color a, Color b) => a.r == b.r && a.g == b.g && a.b == b.b && a.a == b.a;
-        public static bool operator !=(Color a, Color b) => !(a == b);
 
         public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
         private static byte ToByte(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
 
-        public override bool Equals(object obj) => obj is Color other && this == other;
+        public override bool Equals(object obj) => obj is Color other && r == other.r && g == other.g && b == other.b && a == other.a;
         public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
         public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }

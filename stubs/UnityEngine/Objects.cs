@@ -7,8 +7,7 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode
     {
-        None = 0,
-        InstanceID = 1
+        None = 0
     }
 
     public class Object
@@ -88,8 +87,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object obj ? this == obj : other is null && IsDestroyed;
 
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-
-        public override string ToString() => IsDestroyed ? "null" : name + " (" + GetType().FullName + ")";
     }
 
     public sealed class GameObject : Object
@@ -106,7 +103,7 @@ namespace UnityEngine
             _components.Add(transform);
             foreach (var type in components)
             {
-                if (type != typeof(Transform) && type != typeof(RectTransform))
+                if (type != typeof(RectTransform))
                 {
                     AddComponent(type);
                 }
@@ -119,8 +116,6 @@ namespace UnityEngine
 
         internal bool ActiveInHierarchy =>
             !IsDestroyed && _activeSelf && (transform.Parent is null || transform.Parent.gameObject.ActiveInHierarchy);
-
-        internal IReadOnlyList<Component> Components => _components;
 
         public void SetActive(bool value)
         {
@@ -137,11 +132,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
-            if (typeof(Transform).IsAssignableFrom(componentType))
-            {
-                return transform;
-            }
-
             var component = (Component)Activator.CreateInstance(componentType, true);
             component.Attach(this);
             _components.Add(component);
@@ -453,22 +443,14 @@ namespace UnityEngine
 
     public enum RuntimeInitializeLoadType
     {
-        AfterSceneLoad = 0,
-        BeforeSceneLoad = 1
+        AfterSceneLoad = 0
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
-        public RuntimeInitializeOnLoadMethodAttribute()
-        {
-        }
-
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType)
         {
-            this.loadType = loadType;
         }
-
-        public RuntimeInitializeLoadType loadType { get; }
     }
 }

@@ -146,7 +146,7 @@ namespace UnityEngine
             SendGui(guiBehaviours, new Event { type = EventType.Repaint, mousePosition = _mousePosition });
             foreach (var component in Components)
             {
-                if (component is TMPro.TMP_Text tmp && tmp.ActiveAndEnabled && !string.IsNullOrEmpty(tmp.text))
+                if (component is TMPro.TextMeshProUGUI tmp && tmp.ActiveAndEnabled && !string.IsNullOrEmpty(tmp.text))
                 {
                     _drawnTexts.Add(tmp.text);
                 }
@@ -230,7 +230,7 @@ namespace UnityEngine
             return found;
         }
 
-        internal static void Guard(Action action)
+        private static void Guard(Action action)
         {
             try
             {
@@ -348,7 +348,6 @@ namespace UnityEngine
     {
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
 
-        internal static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
@@ -360,26 +359,11 @@ namespace UnityEngine
             frameCount++;
             deltaTime = delta;
             unscaledDeltaTime = delta;
-            time += delta;
             unscaledTime = now;
         }
     }
 
-    public class YieldInstruction
-    {
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float Seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            Seconds = seconds;
-        }
-    }
-
-    public sealed class WaitForSecondsRealtime : YieldInstruction
+    public sealed class WaitForSecondsRealtime
     {
         internal readonly float Seconds;
 
@@ -389,7 +373,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour Owner;
         internal readonly Stack<IEnumerator> Routines = new Stack<IEnumerator>();
@@ -404,18 +388,14 @@ namespace UnityEngine
 
         internal bool CanResume() => _canResume();
 
-        /// <summary>null and anything else: the next frame; the waits: their time; a coroutine: its end.</summary>
+        /// <summary>null and anything else: the next frame; the wait: its time; a coroutine: its end.</summary>
         internal void WaitFor(object yielded)
         {
             switch (yielded)
             {
-                case WaitForSeconds wait:
-                    var until = Time.time + wait.Seconds;
-                    _canResume = () => Time.time >= until;
-                    break;
                 case WaitForSecondsRealtime wait:
-                    var realtimeUntil = Time.realtimeSinceStartup + wait.Seconds;
-                    _canResume = () => Time.realtimeSinceStartup >= realtimeUntil;
+                    var until = Time.realtimeSinceStartup + wait.Seconds;
+                    _canResume = () => Time.realtimeSinceStartup >= until;
                     break;
                 case Coroutine other:
                     _canResume = () => other.Done;

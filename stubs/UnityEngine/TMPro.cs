@@ -7,21 +7,15 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        Left = 513,
-        Center = 514,
-        Right = 516
+        Center = 514
     }
 
-    public class TMP_Text : Graphic
+    public sealed class TextMeshProUGUI : Graphic
     {
         public string text { get; set; }
         public float fontSize { get; set; } = 36f;
-        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.Left;
+        public TextAlignmentOptions alignment { get; set; }
         public float outlineWidth { get; set; }
         public Color32 outlineColor { get; set; } = new Color32(0, 0, 0, 255);
-    }
-
-    public sealed class TextMeshProUGUI : TMP_Text
-    {
     }
 }

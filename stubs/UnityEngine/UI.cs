@@ -4,9 +4,7 @@ namespace UnityEngine
 {
     public enum RenderMode
     {
-        ScreenSpaceOverlay = 0,
-        ScreenSpaceCamera = 1,
-        WorldSpace = 2
+        ScreenSpaceOverlay = 0
     }
 
     public sealed class Canvas : Behaviour
@@ -99,9 +97,7 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode
         {
-            ConstantPixelSize = 0,
-            ScaleWithScreenSize = 1,
-            ConstantPhysicalSize = 2
+            ScaleWithScreenSize = 1
         }
 
         public ScaleMode uiScaleMode { get; set; }

@@ -7,16 +7,12 @@ namespace UnityEngine.Video
 {
     public enum VideoSource
     {
-        VideoClip = 0,
         Url = 1
     }
 
     public enum VideoRenderMode
     {
-        CameraFarPlane = 0,
-        CameraNearPlane = 1,
         RenderTexture = 2,
-        MaterialOverride = 3,
         APIOnly = 4
     }
 

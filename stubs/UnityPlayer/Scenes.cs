@@ -53,8 +53,7 @@ namespace UnityPlayer
                 {
                     foreach (var method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        var attribute = method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
-                        if (attribute == null || attribute.loadType != RuntimeInitializeLoadType.AfterSceneLoad)
+                        if (method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() == null)
                         {
                             continue;
                         }

@@ -12,14 +12,12 @@ namespace DecipheringMaster.Tests.Core;
 internal sealed class GameTestKit : IDisposable
 {
     public readonly MockLiveMessageSource Source = new MockLiveMessageSource();
-    public readonly GameConfig Config;
     public readonly DecryptionGameController Controller;
     public readonly List<DecryptAttempt> Started = new List<DecryptAttempt>();
 
     public GameTestKit(GameConfig config, ItemCatalog catalog, int seed = 7, IRevealTargetSelector selector = null,
         Func<bool> guaranteeLimited = null, Action<bool> recordLimitedSpawn = null)
     {
-        Config = config;
         var random = new Random(seed);
         Controller = new DecryptionGameController(
             config,

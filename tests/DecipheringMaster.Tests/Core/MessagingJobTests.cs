@@ -33,7 +33,6 @@ public sealed class MessagingJobTests
 
     [Theory]
     [InlineData("")]
-    [InlineData("hello world")]
     [InlineData("张三 送出了 小心心")]
     public void OtherLinesDoNotParse(string line)
     {

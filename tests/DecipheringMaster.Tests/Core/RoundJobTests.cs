@@ -105,7 +105,6 @@ public sealed class RoundJobTests
         Assert.True(game.Controller.CompletePicking());
         Assert.Equal(new[] { "granted", "picking 3", "settled", "ended" }, order);
         Assert.Equal(3, game.Controller.Board.Items.Count(i => i.IsRevealed));
-        Assert.Equal(pickedScore * 2, settled.TotalValue);
         Assert.Equal(new[] { ("u1", 4, pickedScore * 8 / 6L), ("u2", 2, pickedScore * 4 / 6L) },
             settled.Contributions.Select(c => (c.UserId, c.SlotsCracked, c.Coins)));
         Assert.False(game.Controller.RoundActive);

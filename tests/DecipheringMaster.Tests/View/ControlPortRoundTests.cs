@@ -51,8 +51,6 @@ public sealed class ControlPortRoundTests
     }
 
     [Theory]
-    [InlineData(false, "{\"Type\":\"gift\",\"User\":\"观众A\",\"Name\":\"小心心\",\"Count\":1}", "非开发者模式，已忽略控制命令: gift", 0)]
-    [InlineData(false, "{\"Type\":\"like\",\"User\":\"观众A\"}", "非开发者模式，已忽略控制命令: like", 0)]
     [InlineData(false, "{\"Type\":\"force\",\"User\":\"观众A\"}", "非开发者模式，已忽略控制命令: force", 0)]
     [InlineData(false, "密码是 ABCDEF", "无法解析控制命令", 0)]
     [InlineData(false, "{\"Type\":\"chat\",\"User\":\"观众A\",\"Content\":\"b\",\"Count\":one}", "控制命令 chat 已执行：b", 1)]

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using DecipheringMaster.Messaging;
+using DecipheringMaster.View;
 using Xunit;
 
 namespace DecipheringMaster.Tests.View;
@@ -14,6 +16,8 @@ public sealed class DanmakuPortTests
         using var host = new GameHost();
         var controller = host.StartGame().Controller;
         var reached = new List<string>(); // 到达本局的聊天（破译尝试）、点赞（自动破译）、礼物（加次数）的发送者
+        var likes = 0; // 限流后逐条放出的点赞，放出时经过授权门
+        ClientLiveBootstrap.Instance.LikeThrottle.MessageReceived += m => likes += m.Kind == LiveEventKind.Like ? 1 : 0;
         controller.AttemptStarted += a => reached.Add(a.Sender.UserId);
         controller.AutoDecryptionResolved += (m, _, _) => reached.Add(m.UserId);
         controller.GiftBoostReceived += g => reached.Add(g.Sender.UserId);
@@ -22,8 +26,7 @@ public sealed class DanmakuPortTests
 
         // 没有授权文件：聊天、点赞、礼物都被拦下。
         host.Connect(host.ListenPort, lines).Dispose();
-        Assert.True(host.RunUntil(() => host.Log.Contains("弹幕.exe 已断开")));
-        host.RunUntil(() => false, 0.7); // 被限流的点赞陆续放出，也要经过授权门
+        Assert.True(host.RunUntil(() => host.Log.Contains("弹幕.exe 已断开") && likes == 3));
         Assert.Contains("未找到授权文件", host.Log);
         Assert.Contains("弹幕.exe 已连入 TCP " + host.ListenPort, host.Log);
         Assert.Empty(reached);

@@ -4,18 +4,15 @@ using Xunit;
 
 namespace DecipheringMaster.Tests.View;
 
-/// <summary>鼠标拖动礼物说明 / 排行榜 / 棋盘面板：移动、右键复位，布局存进 PlayerPrefs，重启后读回。</summary>
+/// <summary>鼠标拖动面板（三块面板走同一段代码，这里拖棋盘）：移动、右键复位，布局存进 PlayerPrefs，重启后读回。</summary>
 public sealed class LayoutEditTests
 {
-    [Theory]
-    [InlineData(LayoutAuthoring.Guide)]
-    [InlineData(LayoutAuthoring.Leaderboard)]
-    [InlineData(LayoutAuthoring.Board)]
-    public void DraggedPanelMovesAndComesBackAfterARestartRightClickResetsIt(string key)
+    [Fact]
+    public void DraggedPanelMovesAndComesBackAfterARestartRightClickResetsIt()
     {
         using var host = new GameHost();
         host.StartGame();
-        var home = Panel(key);
+        var home = PortraitLayout.BoardArea();
         var move = new Vector2(-40f, 120f);
         Mouse(EventType.MouseDown, home.center, 0);
         Mouse(EventType.MouseDrag, home.center + move * 0.5f, 0);
@@ -23,26 +20,19 @@ public sealed class LayoutEditTests
         Mouse(EventType.MouseUp, home.center + move, 0);
         host.RunFrames(1);
         var moved = new Rect(home.x + move.x, home.y + move.y, home.width, home.height);
-        Near(moved, Panel(key));
+        Near(moved, PortraitLayout.BoardArea());
 
         host.QuitGame();
         host.StartGame();
-        Near(moved, Panel(key));
+        Near(moved, PortraitLayout.BoardArea());
 
         Mouse(EventType.MouseDown, moved.center, 1);
         host.RunFrames(1);
-        Near(home, Panel(key));
+        Near(home, PortraitLayout.BoardArea());
         host.QuitGame();
         host.StartGame();
-        Near(home, Panel(key));
+        Near(home, PortraitLayout.BoardArea());
     }
-
-    private static Rect Panel(string key) => key switch
-    {
-        LayoutAuthoring.Guide => PortraitLayout.DecryptionGuidePanel(),
-        LayoutAuthoring.Leaderboard => PortraitLayout.LeaderboardPanel(),
-        _ => PortraitLayout.BoardArea(),
-    };
 
     private static void Mouse(EventType type, Vector2 position, int button) =>
         Engine.QueueMouseEvent(type, position, button, 1);

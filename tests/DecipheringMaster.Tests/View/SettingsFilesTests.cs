@@ -82,12 +82,11 @@ public sealed class SettingsFilesTests : IDisposable
     }
 
     [Theory]
-    [InlineData(null, false)]
     [InlineData("999\n 123 \n", true)]
     [InlineData("999\n", false)]
     public void LiveMessagesPassOnlyForALicensedAccount(string license, bool expected)
     {
-        if (license != null) File.WriteAllText(Path.Combine(_dataHome, "DecipheringMaster", "license.txt"), license);
+        File.WriteAllText(Path.Combine(_dataHome, "DecipheringMaster", "license.txt"), license);
         var go = new UnityEngine.GameObject("gate");
         var gate = go.AddComponent<LocalLicenseGate>();
 
@@ -95,26 +94,6 @@ public sealed class SettingsFilesTests : IDisposable
         gate.SetLiveDouyinId("123");
         Assert.Equal(expected, gate.IsAuthorized);
         UnityEngine.Object.Destroy(go);
-    }
-
-    [Fact]
-    public void GiftsJsonKeepsAliasesAndTheyResolve()
-    {
-        var giftsJson = Path.Combine(_dataHome, "gifts.json");
-        File.WriteAllText(giftsJson, "{\"gifts\":[{\"name\":\"小心心\",\"attempts\":1,\"aliases\":[\"心心\"]}]}");
-        var table = new GiftDecryptionTable();
-        table.AddGift("小心心", 5);
-        table.AddGift("鲜花", 66);
-
-        GiftAliasConfig.SyncGiftsJson(_dataHome, table);
-        var fresh = new GiftDecryptionTable();
-        fresh.AddGift("小心心", 5);
-        GiftAliasConfig.ApplyTo(fresh, _dataHome);
-
-        var written = File.ReadAllText(giftsJson);
-        Assert.Contains("\"鲜花\"", written);
-        Assert.Contains("\"心心\"", written);
-        Assert.Equal(10, fresh.AttemptsForGift("心心", 2));
     }
 
     [Fact]

@@ -129,9 +129,7 @@ namespace DecipheringMaster.Board
                 return;
             }
 
-            int score = definition.MinScore == definition.MaxScore
-                ? definition.MinScore
-                : _random.Next(definition.MinScore, definition.MaxScore + 1);
+            int score = _random.Next(definition.MinScore, definition.MaxScore + 1);
             board.Add(new PlacedItem(definition, definition.Size, origins[_random.Next(origins.Count)], score));
         }
     }

@@ -52,11 +52,6 @@ namespace DecipheringMaster.Board
 
         internal bool CanPlace(GridSize size, Coord origin)
         {
-            if (origin.X < 0 || origin.Y < 0 || origin.X + size.Width > Width || origin.Y + size.Height > Height)
-            {
-                return false;
-            }
-
             for (int y = origin.Y; y < origin.Y + size.Height; y++)
             {
                 for (int x = origin.X; x < origin.X + size.Width; x++)

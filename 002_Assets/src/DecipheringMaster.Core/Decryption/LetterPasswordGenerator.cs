@@ -5,7 +5,7 @@ namespace DecipheringMaster.Decryption
     /// <summary>生成 6 位 A–Z 字母密码；简单模式只用字母池中的字母。</summary>
     public sealed class LetterPasswordGenerator
     {
-        public const int Length = 6;
+        private const int Length = 6;
 
         private readonly Random _random;
 

@@ -31,16 +31,7 @@ namespace DecipheringMaster.Decryption
 
         public IReadOnlyList<PlacedItem> SelectTargets(BoardGrid board, LiveMessage winner, int count)
         {
-            List<PlacedItem> hidden = HiddenItems.Of(board);
-            var targets = new List<PlacedItem>();
-            while (targets.Count < count && hidden.Count > 0)
-            {
-                int index = _random.Next(hidden.Count);
-                targets.Add(hidden[index]);
-                hidden.RemoveAt(index);
-            }
-
-            return targets;
+            return HiddenItems.Take(_random, HiddenItems.Of(board), count, int.MaxValue);
         }
     }
 
@@ -60,15 +51,7 @@ namespace DecipheringMaster.Decryption
         {
             List<PlacedItem> hidden = HiddenItems.Of(board);
             hidden.Sort((a, b) => a.Origin.Y != b.Origin.Y ? a.Origin.Y.CompareTo(b.Origin.Y) : a.Origin.X.CompareTo(b.Origin.X));
-            var targets = new List<PlacedItem>();
-            while (targets.Count < count && hidden.Count > 0)
-            {
-                int index = _random.Next(Math.Min(_window, hidden.Count));
-                targets.Add(hidden[index]);
-                hidden.RemoveAt(index);
-            }
-
-            return targets;
+            return HiddenItems.Take(_random, hidden, count, _window);
         }
     }
 
@@ -91,6 +74,20 @@ namespace DecipheringMaster.Decryption
             }
 
             return hidden;
+        }
+
+        /// <summary>每次在剩余物品的前 window 件中随机取一件，直到取满 count 件或取完。</summary>
+        public static List<PlacedItem> Take(Random random, List<PlacedItem> hidden, int count, int window)
+        {
+            var targets = new List<PlacedItem>();
+            while (targets.Count < count && hidden.Count > 0)
+            {
+                int index = random.Next(Math.Min(window, hidden.Count));
+                targets.Add(hidden[index]);
+                hidden.RemoveAt(index);
+            }
+
+            return targets;
         }
     }
 }

@@ -37,30 +37,24 @@ namespace DecipheringMaster.Game
         /// <summary>加入或覆盖一个礼物。</summary>
         public void AddGift(string name, int attempts)
         {
-            _attempts[name.Trim()] = attempts;
+            _attempts[name] = attempts;
         }
 
         /// <summary>让 alias 解析到礼物 giftName。</summary>
         public void AddAlias(string alias, string giftName)
         {
-            _aliases[alias.Trim()] = giftName.Trim();
+            _aliases[alias] = giftName;
         }
 
         /// <summary>返回礼物的正式名：已知礼物原样返回，别名换成其礼物名，未知的名字原样返回。</summary>
         public string ResolveGiftName(string name)
         {
-            if (string.IsNullOrWhiteSpace(name))
+            if (name == null || _attempts.ContainsKey(name))
             {
                 return name;
             }
 
-            string trimmed = name.Trim();
-            if (_attempts.ContainsKey(trimmed))
-            {
-                return trimmed;
-            }
-
-            return _aliases.TryGetValue(trimmed, out string giftName) ? giftName : trimmed;
+            return _aliases.TryGetValue(name, out string giftName) ? giftName : name;
         }
 
         /// <summary>礼物次数 × 数量；未知或未启用的礼物为 0。</summary>

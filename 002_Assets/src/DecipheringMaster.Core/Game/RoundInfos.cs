@@ -35,50 +35,29 @@ namespace DecipheringMaster.Game
     /// <summary>一局结算：总价值按解出槽位数分给各解密者。</summary>
     public readonly struct SettlementInfo
     {
-        public string Password { get; }
-        public int TotalValue { get; }
-        public UnboxLootGenerator.RoundTier Tier { get; }
         public IReadOnlyList<ContributionEntry> Contributions { get; }
-        public RoundInfo Round { get; }
 
         public SettlementInfo(string password, int totalValue, UnboxLootGenerator.RoundTier tier, IReadOnlyList<ContributionEntry> contributions, RoundInfo round)
         {
-            Password = password;
-            TotalValue = totalValue;
-            Tier = tier;
             Contributions = contributions;
-            Round = round;
         }
     }
 
     /// <summary>赢家翻开的物品及其分数合计。</summary>
     public readonly struct RevealInfo
     {
-        public IReadOnlyList<PlacedItem> Items { get; }
-        public int Score { get; }
-        public LiveMessage Winner { get; }
-        public int RemainingPicks { get; }
-        public RoundInfo Round { get; }
-
         public RevealInfo(IReadOnlyList<PlacedItem> items, int score, LiveMessage winner, int remainingPicks, RoundInfo round)
         {
-            Items = items;
-            Score = score;
-            Winner = winner;
-            RemainingPicks = remainingPicks;
-            Round = round;
         }
     }
 
     public readonly struct UnboxInfo
     {
         public UnboxLootGenerator.UnboxResult Loot { get; }
-        public RoundInfo Round { get; }
 
         public UnboxInfo(UnboxLootGenerator.UnboxResult loot, RoundInfo round)
         {
             Loot = loot;
-            Round = round;
         }
     }
 }

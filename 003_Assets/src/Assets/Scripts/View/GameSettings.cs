@@ -58,7 +58,6 @@ namespace DecipheringMaster.View
             catch (Exception ex)
             {
                 Debug.LogWarning("[Deciphering] settings.json 无法解析,使用默认设置: " + ex.Message);
-                data = new SettingsFile();
             }
 
             MigrateDecryptCorrectChances(data);

@@ -50,12 +50,10 @@ namespace DecipheringMaster.View
         {
             CompletePlayback();
 
-            var path = string.IsNullOrEmpty(request.VideoKey)
-                ? null
-                : Path.Combine(Application.streamingAssetsPath, request.VideoKey + ".mp4");
-            if (path == null || !File.Exists(path))
+            var path = Path.Combine(Application.streamingAssetsPath, request.VideoKey + ".mp4");
+            if (!File.Exists(path))
             {
-                Debug.LogWarning("[Deciphering] 未找到限定道具检视视频,跳过: " + (path ?? request.Kind.ToString()));
+                Debug.LogWarning("[Deciphering] 未找到限定道具检视视频,跳过: " + path);
                 onFinished?.Invoke();
                 return;
             }
