@@ -310,10 +310,6 @@ namespace UnityEngine
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
         private static byte ToByte(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
-
-        public override bool Equals(object obj) => obj is Color other && r == other.r && g == other.g && b == other.b && a == other.a;
-        public override int GetHashCode() => r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1);
-        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
     [Serializable]
@@ -356,7 +352,5 @@ namespace UnityEngine
 
         public bool Contains(Vector2 point) =>
             point.x >= x && point.x < xMax && point.y >= y && point.y < yMax;
-
-        public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 }

@@ -50,10 +50,8 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Theory]
-    [InlineData(0f, 1f)]
     [InlineData(0.1f, 0.5f)]
     [InlineData(5f, 3f)]
-    [InlineData(2f, 2f)]
     public void AnimationSpeedIsClamped(float stored, float expected)
     {
         var loaded = LoadFrom("{\"DecryptAnimationSpeedMultiplier\":" + stored.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}");

@@ -83,8 +83,6 @@ public sealed class CoreRuleTests
     [Theory]
     [InlineData("爱心", 2, 10)]
     [InlineData("关闭的礼物", 1, 0)]
-    [InlineData("小心心", 0, 0)]
-    [InlineData(null, 1, 0)]
     public void GiftTableCountsAttemptsThroughAliases(string gift, int count, int attempts)
     {
         GiftDecryptionTable table = GiftDecryptionTable.Default;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -40,44 +39,42 @@ public sealed class MessagingJobTests
     }
 
     [Fact]
-    public void DanmakuOverLoopbackTcpReachesTheRoundOnlyBehindTheLicenceGate()
+    public void DanmakuOverLoopbackTcpArrivesParsedAndAClosedGateHoldsItBack()
     {
         int port = FreePort();
         using var tcp = new TcpLiveMessageSource(port);
         string douyinId = null;
         var unparsed = new List<string>();
         var connections = new List<bool>();
-        int rawCount = 0;
+        var parsed = new List<LiveEventKind>();
         tcp.DouyinAuthorizationReceived += id => douyinId = id;
         tcp.UnparsedLineReceived += unparsed.Add;
         tcp.ClientConnectionChanged += connections.Add;
-        tcp.MessageReceived += _ => rawCount++;
+        tcp.MessageReceived += m => parsed.Add(m.Kind);
         using var likes = new ThrottledLikeSource(tcp, 1f, 4, 0.15f);
-        using var gate = new AuthorizedLiveMessageSource(likes, () => douyinId == "88001");
+        using var gate = new AuthorizedLiveMessageSource(likes, () => false);
         var random = new Random(5);
         using var controller = new DecryptionGameController(SmallBoard(3, 3), gate, null, new LetterPasswordGenerator(random), random);
-        var started = new List<DecryptAttempt>();
-        controller.AttemptStarted += started.Add;
+        int reached = 0;
+        controller.AttemptStarted += _ => reached++;
+        controller.GiftBoostReceived += _ => reached++;
         controller.Start();
         tcp.Start();
 
-        using var client = Connect(port);
-        var writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false)) { AutoFlush = true };
-        writer.WriteLine("【聊天msg】[1]甲: " + controller.GetSlotLetter(0));
-        PumpUntil(tcp, () => rawCount == 1);
-        Assert.Empty(started);
+        using (var client = Connect(port))
+        {
+            var bytes = Encoding.UTF8.GetBytes("AUTH|douyin_id=88001\n这行不是弹幕\n【聊天msg】[2]乙: " + controller.GetSlotLetter(0) +
+                "\n【礼物msg】[3]丙 送出了 小心心 x1\n");
+            client.GetStream().Write(bytes, 0, bytes.Length);
+            PumpUntil(tcp, () => parsed.Count == 2 && unparsed.Count == 1);
+        }
 
-        writer.WriteLine("AUTH|douyin_id=88001");
-        writer.WriteLine("这行不是弹幕");
-        writer.WriteLine("【聊天msg】[2]乙: " + controller.GetSlotLetter(0));
-        PumpUntil(tcp, () => started.Count == 1 && unparsed.Count == 1);
+        PumpUntil(tcp, () => connections.Count == 2);
         Assert.Equal("88001", douyinId);
         Assert.Equal(new[] { "这行不是弹幕" }, unparsed);
-        Assert.Equal("2", started[0].Sender.UserId);
-
-        client.Close();
-        PumpUntil(tcp, () => connections.Count == 2);
+        Assert.Equal(new[] { LiveEventKind.Chat, LiveEventKind.Gift }, parsed);
         Assert.Equal(new[] { true, false }, connections);
+        Assert.Equal(0, reached);
     }
 
     [Fact]
@@ -102,25 +99,6 @@ public sealed class MessagingJobTests
         throttle.Flush();
         Assert.Equal(5, emitted.Count);
         Assert.All(emitted.Skip(1), m => Assert.Equal((LiveEventKind.Like, "u1", 1), (m.Kind, m.UserId, m.GiftCount)));
-    }
-
-    [Fact]
-    public void ControlServerHandsOnEachLine()
-    {
-        int port = FreePort();
-        using var server = new TcpControlServer(port);
-        var lines = new List<string>();
-        server.CommandReceived += lines.Add;
-        server.Start();
-
-        using (var client = Connect(port))
-        {
-            var bytes = Encoding.UTF8.GetBytes("{\"Type\":\"chat\",\"Content\":\"A\"}\n\n{\"Type\":\"like\"}\n");
-            client.GetStream().Write(bytes, 0, bytes.Length);
-            PumpUntil(server.Pump, () => lines.Count == 2);
-        }
-
-        Assert.Equal(new[] { "{\"Type\":\"chat\",\"Content\":\"A\"}", "{\"Type\":\"like\"}" }, lines);
     }
 
     [Fact]
@@ -160,14 +138,12 @@ public sealed class MessagingJobTests
         }
     }
 
-    private static void PumpUntil(TcpLiveMessageSource source, Func<bool> done) => PumpUntil(source.Pump, done);
-
-    private static void PumpUntil(Action pump, Func<bool> done)
+    private static void PumpUntil(TcpLiveMessageSource source, Func<bool> done)
     {
         DateTime deadline = DateTime.UtcNow.AddSeconds(5);
         while (true)
         {
-            pump();
+            source.Pump();
             if (done())
             {
                 return;

@@ -18,13 +18,13 @@ public sealed class CollectorFolderTests
     [UnsupportedOSPlatform("windows")] // 采集端用一个 sh 脚本代替
     public void StartPreparesTheCollectorsFolderStartsItAndAliasesCount()
     {
-        using var host = new GameHost(AutoLaunch + ",\"GiftFlowerEnabled\":false");
+        const string settings = AutoLaunch + ",\"GiftFlowerEnabled\":false";
+        using var host = new GameHost(settings);
         var exe = Path.Combine(host.CollectorDir, "DanmakuCollector.exe");
         File.WriteAllText(exe, "#!/bin/sh\necho started > launched.txt\n");
         File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var giftsJson = Path.Combine(host.CollectorDir, "gifts.json");
         File.WriteAllText(giftsJson, "{\"gifts\":[{\"name\":\"小心心\",\"attempts\":1,\"aliases\":[\"心心\"]},{\"name\":\"鲜花\",\"aliases\":[\"花\"]}]}");
-        File.WriteAllText(Path.Combine(host.SettingsDir, "license.txt"), "88001\n");
 
         var controller = host.StartGame().Controller;
 
@@ -36,15 +36,15 @@ public sealed class CollectorFolderTests
         Assert.Contains("\"加油鸭\"", written);
         Assert.DoesNotContain("鲜花", written);
 
-        // 主播运行中给加油鸭加别名，直播间以别名送出的礼物按加油鸭计。
+        // 主播运行中给加油鸭加别名，开启开发者模式并保存设置；控制端口以别名送出的礼物按原礼物计。
         var file = JsonNode.Parse(written);
         file["gifts"].AsArray().Single(g => (string)g["name"] == "加油鸭")["aliases"] = new JsonArray("鸭鸭");
         File.WriteAllText(giftsJson, file.ToJsonString());
+        host.WriteSettings(settings + ",\"DeveloperMode\":true");
         var gifts = new List<GiftBoostNotice>();
         controller.GiftBoostReceived += gifts.Add;
-        using var collector = host.Connect(host.ListenPort, "AUTH|douyin_id=88001");
-        Assert.True(host.RunUntil(() => host.Log.Contains("Live account received")));
-        GameHost.Send(collector, "【礼物msg】[7]庚 送出了 鸭鸭 x1", "【礼物msg】[8]辛 送出了 心心 x2");
+        using var panel = host.Connect(host.ControlPort,
+            "{\"Type\":\"gift\",\"User\":\"庚\",\"Name\":\"鸭鸭\",\"Count\":1}", "{\"Type\":\"gift\",\"User\":\"辛\",\"Name\":\"心心\",\"Count\":2}");
         Assert.True(host.RunUntil(() => gifts.Count == 2));
         Assert.Equal(("加油鸭", 50), (gifts[0].GiftName, gifts[0].AttemptsAdded));
         Assert.Equal(("小心心", 10), (gifts[1].GiftName, gifts[1].AttemptsAdded));

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Net.Sockets;
@@ -22,8 +21,6 @@ public sealed class ControlPortRoundTests
         RoundKit.QuickSearch();
         var settled = default(SettlementInfo);
         controller.RoundSettled += s => settled = s;
-        var solvers = new HashSet<string>();
-        controller.SlotCracked += (_, m) => solvers.Add(m.UserName);
         using var client = host.Connect(host.ControlPort);
 
         RoundKit.Crack(host, client, "观众A", "观众B");
@@ -34,13 +31,11 @@ public sealed class ControlPortRoundTests
         Assert.True(host.RunUntil(() => controller.RoundActive));
         host.RunFrames(1);
         Assert.Equal(2, controller.CurrentRound.RoundIndex);
-        Assert.Equal(6, settled.Contributions.Sum(c => c.SlotsCracked));
-        Assert.Equal(solvers.Count, settled.Contributions.Count);
+        // 控制端口的观众共用 id "ctrl"：一份贡献、一条排行榜记录，名字取最后破译的观众。
+        var solver = Assert.Single(settled.Contributions);
+        Assert.Equal(("ctrl", 6), (solver.UserId, solver.SlotsCracked));
         var texts = Engine.ScreenTexts.ToList();
-        foreach (var c in settled.Contributions)
-        {
-            Assert.Equal(RoundKit.Coins(c.Coins), texts[texts.IndexOf(c.UserName) + 1]);
-        }
+        Assert.Equal(RoundKit.Coins(solver.Coins), texts[texts.IndexOf(solver.UserName) + 1]);
 
         Assert.True(texts.Count(t => t.Length == 1 && t[0] >= 'A' && t[0] <= 'Z') >= 6);
 

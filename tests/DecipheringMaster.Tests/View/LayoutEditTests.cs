@@ -39,8 +39,9 @@ public sealed class LayoutEditTests
 
     private static void Near(Rect expected, Rect actual)
     {
-        Assert.True(Mathf.Abs(expected.x - actual.x) < 0.5f && Mathf.Abs(expected.y - actual.y) < 0.5f
-            && Mathf.Abs(expected.width - actual.width) < 0.5f && Mathf.Abs(expected.height - actual.height) < 0.5f,
-            $"expected {expected}, got {actual}");
+        Assert.Equal(expected.x, actual.x, 0.5f);
+        Assert.Equal(expected.y, actual.y, 0.5f);
+        Assert.Equal(expected.width, actual.width, 0.5f);
+        Assert.Equal(expected.height, actual.height, 0.5f);
     }
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using DecipheringMaster.Game;
@@ -16,7 +15,6 @@ public sealed class LiveSettingsTests
     public void SavedSettingsTakeEffectWhileRunningAndMoveTheListeners()
     {
         using var host = new GameHost();
-        File.WriteAllText(Path.Combine(host.SettingsDir, "license.txt"), "88001\n");
         var controller = host.StartGame().Controller;
         var attempts = new List<DecryptAttempt>();
         var gifts = new List<GiftBoostNotice>();
@@ -34,14 +32,11 @@ public sealed class LiveSettingsTests
         Assert.Throws<SocketException>(() => host.Connect(oldControl));
         var wrong = Enumerable.Range('A', 26).Select(c => (char)c)
             .First(c => Enumerable.Range(0, 6).All(i => controller.GetSlotLetter(i) != c));
-        using var collector = host.Connect(host.ListenPort, "AUTH|douyin_id=88001");
-        Assert.True(host.RunUntil(() => host.Log.Contains("Live account received")));
-        GameHost.Send(collector, "【聊天msg】[4]丁: " + wrong);
-        Assert.True(host.RunUntil(() => attempts.Count == 1));
+        host.Connect(host.ListenPort).Dispose();
+        using var panel = host.Connect(host.ControlPort, "{\"Type\":\"chat\",\"User\":\"丁\",\"Content\":\"" + wrong + "\"}",
+            "{\"Type\":\"gift\",\"User\":\"主播\",\"Name\":\"小心心\",\"Count\":1}");
+        Assert.True(host.RunUntil(() => attempts.Count >= 1 && gifts.Count == 1));
         Assert.True(attempts[0].IsCorrect); // 弹幕胜率 100%：猜错的字母也破译
-
-        using var panel = host.Connect(host.ControlPort, "{\"Type\":\"gift\",\"User\":\"主播\",\"Name\":\"小心心\",\"Count\":1}");
-        Assert.True(host.RunUntil(() => gifts.Count == 1));
         Assert.Equal(2, gifts[0].AttemptsAdded);
     }
 

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DecipheringMaster.Tests.View;
 
-/// <summary>游戏读取的本地文件：settings.json、license.txt、采集端的 gifts.json。</summary>
+/// <summary>游戏读取的本地文件：settings.json、采集端的 gifts.json。</summary>
 public sealed class SettingsFilesTests : IDisposable
 {
     private readonly string _oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
@@ -34,7 +34,7 @@ public sealed class SettingsFilesTests : IDisposable
         SettingsStore.Save(new SettingsData
         {
             BoardSize = 9, ListenPort = 30001, RevealMode = 1, DeveloperMode = true,
-            GiftXiaoXinXinAttempts = 3, GiftFlowerEnabled = false, GiftJoinCardAttempts = 0,
+            GiftXiaoXinXinAttempts = 3, GiftFlowerEnabled = false, GiftJoinCardAttempts = 0, DecryptionEasyMode = true,
         });
 
         GameSettings.Reload();
@@ -44,7 +44,7 @@ public sealed class SettingsFilesTests : IDisposable
         Assert.Equal(30001, GameSettings.ListenPort);
         Assert.Equal(RevealMode.Sequential, GameSettings.RevealMode);
         Assert.True(GameSettings.DeveloperMode);
-        Assert.False(GameSettings.DecryptionEasyMode);
+        Assert.True(GameSettings.DecryptionEasyMode);
         var names = GameSettings.CreateEnabledGiftRules().Select(r => r.Name).ToList();
         Assert.Equal(7, names.Count);
         Assert.DoesNotContain("鲜花", names);
@@ -70,30 +70,14 @@ public sealed class SettingsFilesTests : IDisposable
     }
 
     [Fact]
-    public void OldChancesAreMigratedAndEasyModeIsRead()
+    public void OldChancesAreMigrated()
     {
-        File.WriteAllText(GameSettings.FilePath, "{\"GiftDecryptCorrectChance\":6,\"DecryptAnimationSpeedMultiplier\":9,\"DecryptionEasyMode\":true}");
+        File.WriteAllText(GameSettings.FilePath, "{\"GiftDecryptCorrectChance\":6,\"DecryptAnimationSpeedMultiplier\":9}");
 
         GameSettings.Reload();
 
         Assert.Equal(0.06f, GameSettings.GiftDecryptCorrectChance, 4);
         Assert.Equal(3f, GameSettings.DecryptAnimationSpeedMultiplier);
-        Assert.True(GameSettings.DecryptionEasyMode);
-    }
-
-    [Theory]
-    [InlineData("999\n 123 \n", true)]
-    [InlineData("999\n", false)]
-    public void LiveMessagesPassOnlyForALicensedAccount(string license, bool expected)
-    {
-        File.WriteAllText(Path.Combine(_dataHome, "DecipheringMaster", "license.txt"), license);
-        var go = new UnityEngine.GameObject("gate");
-        var gate = go.AddComponent<LocalLicenseGate>();
-
-        Assert.False(gate.IsAuthorized);
-        gate.SetLiveDouyinId("123");
-        Assert.Equal(expected, gate.IsAuthorized);
-        UnityEngine.Object.Destroy(go);
     }
 
     [Fact]

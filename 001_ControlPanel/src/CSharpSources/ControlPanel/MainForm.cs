@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Windows.Forms;
 
@@ -17,6 +18,9 @@ public sealed class MainForm : Form
     private readonly NumericUpDown _count = new() { Minimum = 1, Maximum = 9999, Value = 1, Width = 70 };
     private readonly TextBox _text = new() { Width = 100 };
     private readonly Label _status = new() { AutoSize = true };
+
+    // 与 SettingsStore 相同的编码器：中文原样写出；命令须在一行内，不缩进。
+    private static readonly JsonSerializerOptions LineOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public MainForm()
     {
@@ -85,7 +89,7 @@ public sealed class MainForm : Form
             Count = (int)_count.Value,
             Password = text,
             Content = text,
-        });
+        }, LineOptions);
         try
         {
             using var client = new TcpClient();

@@ -24,6 +24,7 @@ public sealed class SettingsData
     public int RarityRed { get; set; } = 74;
     public int RevealMode { get; set; }
     public bool DeveloperMode { get; set; }
+    public bool DecryptionEasyMode { get; set; }
     public string MainMenuBackgroundPath { get; set; } = "";
     public string GameBackgroundPath { get; set; } = "";
 

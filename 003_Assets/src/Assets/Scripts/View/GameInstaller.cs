@@ -441,7 +441,7 @@ namespace DecipheringMaster.View
                         return;
                     }
 
-                    _controller.ProcessLiveMessage(LiveMessage.Gift(user, user, name, count));
+                    _controller.ProcessLiveMessage(LiveMessage.Gift("ctrl", user, name, count));
                     Debug.Log("[Deciphering] 控制命令 gift 已执行：" + name + "×" + count);
                     break;
 
@@ -451,7 +451,7 @@ namespace DecipheringMaster.View
                         return;
                     }
 
-                    _controller.ProcessLiveMessage(LiveMessage.Like(user, user, 1));
+                    _controller.ProcessLiveMessage(LiveMessage.Like("ctrl", user, 1));
                     Debug.Log("[Deciphering] 控制命令 like 已执行（控制端口，非弹幕端口 20001）");
                     break;
 
@@ -467,7 +467,7 @@ namespace DecipheringMaster.View
                         return;
                     }
 
-                    _controller.ProcessLiveMessage(LiveMessage.Chat(user, user, content.Trim()));
+                    _controller.ProcessLiveMessage(LiveMessage.Chat("ctrl", user, content.Trim()));
                     Debug.Log("[Deciphering] 控制命令 chat 已执行：" + content.Trim());
                     break;
 
@@ -477,7 +477,7 @@ namespace DecipheringMaster.View
                         return;
                     }
 
-                    _controller.ForceDecryptionSuccess(new LiveMessage(user, user, cmd.Password));
+                    _controller.ForceDecryptionSuccess(new LiveMessage("ctrl", user, cmd.Password));
                     Debug.Log("[Deciphering] 控制命令 force 已执行");
                     break;
 

@@ -6,7 +6,7 @@ namespace DecipheringMaster.View
 {
     /// <summary>
     /// 本地授权闸门:弹幕采集端发来 AUTH|douyin_id=… 记下直播间账号,
-    /// 只有该账号列在 settings.json 同目录的 license.txt(每行一个授权账号)中时,直播消息才放行。
+    /// 只有该账号获得本地授权时,直播消息才放行。
     /// 控制端口命令不经过这里。
     /// </summary>
     [DisallowMultipleComponent]
