@@ -54,9 +54,14 @@ public sealed class RoundJobTests
         using var game = new GameTestKit(config, ThreeItems, seed: 3);
         var notices = new List<GiftBoostNotice>();
         game.Controller.GiftBoostReceived += notices.Add;
+        var resolved = new List<(int Letter, int SuccessIndex)>();
+        game.Controller.AutoDecryptionResolved += (sender, letters, successIndex) => resolved.Add((Assert.Single(letters), successIndex));
 
         game.Source.Emit(LiveMessage.Like("u1", "甲"));
-        Assert.Equal(DecryptAttemptSource.Like, Assert.Single(game.Started).Source);
+        DecryptAttempt like = Assert.Single(game.Started);
+        Assert.Equal(DecryptAttemptSource.Like, like.Source);
+        // 动态反馈报告的是实际尝试的字母与结果。
+        Assert.Equal(((int)like.Letter, like.IsCorrect ? 0 : -1), Assert.Single(resolved));
         game.FinishAnimations();
 
         game.Source.Emit(LiveMessage.Gift("u2", "乙", "火箭", 3));
@@ -114,6 +119,35 @@ public sealed class RoundJobTests
         Assert.Equal(2, game.Controller.CurrentRound.RoundIndex);
         Assert.Equal(0, game.Controller.CurrentSlot);
         Assert.NotEqual(firstPassword, game.Controller.Password);
+    }
+
+    [Fact]
+    public void StoppedGameIgnoresLiveMessagesAndStartsAgainAfterASettledRound()
+    {
+        using var game = new GameTestKit(SmallBoard(3, 3), ThreeItems);
+        game.CrackNextSlot("u1");
+        game.Controller.Stop();
+        game.Started.Clear();
+        game.Source.Emit("u1", "甲", game.Controller.GetSlotLetter(game.Controller.CurrentSlot).ToString());
+        Assert.Empty(game.Started);
+
+        game.Controller.Start();
+        for (int i = 0; i < 6; i++)
+        {
+            game.CrackNextSlot("u1");
+        }
+
+        foreach (PlacedItem item in game.Controller.GetClickableTargets().ToList())
+        {
+            game.Controller.PickItem(item);
+        }
+
+        Assert.False(game.Controller.RoundActive);
+        game.Controller.Stop();
+        game.Controller.Start();
+        Assert.True(game.Controller.RoundActive);
+        game.CrackNextSlot("u1");
+        Assert.Equal(1, game.Controller.CurrentSlot);
     }
 
     [Theory]

@@ -259,7 +259,9 @@ namespace DecipheringMaster.Game
         public void Stop()
         {
             _running = false;
+            _awaitingRoundTransition = false;
             _phase = GamePhase.Decrypting;
+            RefundPendingGiftAttemptsToBalance();
             _attemptQueue.Clear();
             _activeAttempt = null;
             _isAnimating = false;
@@ -478,7 +480,7 @@ namespace DecipheringMaster.Game
 
         public void ProcessLiveMessage(LiveMessage message)
         {
-            if (_awaitingRoundTransition || _phase != GamePhase.Decrypting || AllSlotsFilled())
+            if (!_running || _awaitingRoundTransition || _phase != GamePhase.Decrypting || AllSlotsFilled())
             {
                 return;
             }
@@ -515,9 +517,18 @@ namespace DecipheringMaster.Game
 
             for (int i = 0; i < count; i++)
             {
-                char letter = LetterPasswordGenerator.RandomLetter(_random);
-                EnqueueAttempt(message, letter, DecryptAttemptSource.Like, ShouldCompress());
-                AutoDecryptionResolved?.Invoke(message, new int[] { letter }, -1);
+                int slot = PickRandomUnfilledSlot();
+                if (slot < 0)
+                {
+                    return;
+                }
+
+                char letter = PickLetterForAutoAttempt(DecryptAttemptSource.Like, slot);
+                bool correct = letter == _password[slot];
+                if (EnqueueAttempt(message, letter, DecryptAttemptSource.Like, ShouldCompress(), null, 0, slot, true))
+                {
+                    AutoDecryptionResolved?.Invoke(message, new int[] { letter }, correct ? 0 : -1);
+                }
             }
         }
 
@@ -749,7 +760,7 @@ namespace DecipheringMaster.Game
             return _attemptQueue.Count >= CompressBacklogThreshold;
         }
 
-        private void EnqueueAttempt(
+        private bool EnqueueAttempt(
             LiveMessage sender,
             char letter,
             DecryptAttemptSource source,
@@ -761,18 +772,18 @@ namespace DecipheringMaster.Game
         {
             if (_phase != GamePhase.Decrypting)
             {
-                return;
+                return false;
             }
 
             if (source == DecryptAttemptSource.Like && _attemptQueue.Count >= MaxLikeQueueDepth)
             {
-                return;
+                return false;
             }
 
             letter = char.ToUpperInvariant(letter);
             if (letter < 'A' || letter > 'Z')
             {
-                return;
+                return false;
             }
 
             int targetSlot = explicitTargetSlot >= 0
@@ -782,7 +793,7 @@ namespace DecipheringMaster.Game
                     : PickRandomUnfilledSlot());
             if (targetSlot < 0 || targetSlot >= SlotCount || _slotFilled[targetSlot])
             {
-                return;
+                return false;
             }
 
             if (!letterAlreadyResolved && source != DecryptAttemptSource.Chat)
@@ -812,6 +823,7 @@ namespace DecipheringMaster.Game
                 ExplicitTargetSlot = targetSlot
             });
             TryStartNextAttempt();
+            return true;
         }
 
         private int PickTargetSlotForChatLetter(char letter)

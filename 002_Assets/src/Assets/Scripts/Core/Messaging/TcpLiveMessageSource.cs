@@ -121,6 +121,8 @@ namespace DecipheringMaster.Messaging
                     LastError = "接收出错: " + ex.Message;
                 }
             }
+
+            try { _listener?.Stop(); } catch { }
         }
 
         public void Pump()

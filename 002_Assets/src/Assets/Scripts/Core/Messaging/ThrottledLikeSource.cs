@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 
 namespace DecipheringMaster.Messaging
 {
@@ -97,7 +98,7 @@ namespace DecipheringMaster.Messaging
         }
 
         private static double NowMs()
-            => Environment.TickCount;
+            => Stopwatch.GetTimestamp() * 1000.0 / Stopwatch.Frequency;
 
         public void Dispose()
         {
