@@ -45,6 +45,28 @@ public sealed class ControlPortRoundTests
         Assert.Empty(host.StartGame().Leaderboard.Top(9));
     }
 
+    [Fact]
+    public void GuessResultsArrivingTogetherAfterAQuietSpellPopUpOneAtATime()
+    {
+        using var host = new GameHost();
+        var controller = host.StartGame().Controller;
+        var letter = Enumerable.Range('A', 26).Select(c => (char)c).First(c => !controller.Password.Contains(c));
+        var lines = new[] { "观众A", "观众B", "观众C" }
+            .Select(user => "{\"Type\":\"chat\",\"User\":\"" + user + "\",\"Content\":\"" + letter + "\"}").ToArray();
+        host.RunUntil(() => false, 1);
+
+        using var client = host.Connect(host.ControlPort, lines);
+        Assert.True(host.RunUntil(() => controller.PendingAttemptCount == 3));
+        for (var i = 0; i < 3; i++)
+        {
+            controller.ForceCompleteActiveAttemptAnimation();
+        }
+
+        // 静候之后一齐到达的结果仍按间隔逐条弹出。
+        host.RunFrames(1);
+        Assert.Single(Engine.ScreenTexts, t => t == "DENIED" || t.StartsWith("第") && t.EndsWith("位"));
+    }
+
     [Theory]
     [InlineData(false, "{\"Type\":\"force\",\"User\":\"观众A\"}", "非开发者模式，已忽略控制命令: force", 0)]
     [InlineData(false, "密码是 ABCDEF", "无法解析控制命令", 0)]

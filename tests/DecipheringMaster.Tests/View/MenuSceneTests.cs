@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using DecipheringMaster.View;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -30,8 +31,21 @@ public sealed class MenuSceneTests
         host.StartMenu();
 
         Assert.Contains(logged, host.Log);
+        var size = file == "image" ? "3x5" : null;
+        AssertBackground(size);
+
+        // 关掉再打开背景组件：背景画布重建，图片仍在。
+        var view = Object.FindFirstObjectByType<FullscreenBackgroundView>();
+        view.enabled = false;
+        host.RunFrames(1);
+        view.enabled = true;
+        host.RunFrames(1);
+        AssertBackground(size);
+    }
+
+    private static void AssertBackground(string size)
+    {
         var background = Object.FindObjectsByType<RawImage>(FindObjectsSortMode.None).Single(r => r.name == "BackgroundImage");
-        Assert.Equal(file == "image" ? "3x5" : null,
-            background.texture == null ? null : background.texture.width + "x" + background.texture.height);
+        Assert.Equal(size, background.texture == null ? null : background.texture.width + "x" + background.texture.height);
     }
 }

@@ -231,7 +231,7 @@ namespace DecipheringMaster.View
         public bool TryPlayDecryptProcess()
         {
             StartDecryptLoop();
-            return true;
+            return _decryptClip != null;
         }
 
         public void PlayDecryptionSuccess(System.Action onComplete = null)
@@ -332,7 +332,7 @@ namespace DecipheringMaster.View
             _musicSource.loop = true;
             _soundEffectSource.loop = false;
             _voiceLineSource.loop = false;
-            _unlockSource.loop = false;
+            if (!_unlockSource.isPlaying) _unlockSource.loop = false;
             _searchSource.loop = false;
 
             if (_musicSource.clip == null) _musicSource.clip = _musicClip;

@@ -15,6 +15,7 @@ namespace DecipheringMaster.View
 
         private static readonly Dictionary<string, Texture2D> Cache = new Dictionary<string, Texture2D>();
         private static readonly Dictionary<string, long> CacheWriteTimeUtc = new Dictionary<string, long>();
+        private static readonly Dictionary<string, string> CacheUserName = new Dictionary<string, string>();
         private static Texture2D _fallback;
         private static bool _loggedPaths;
         private static float _rescanCooldown;
@@ -63,6 +64,7 @@ namespace DecipheringMaster.View
                 Object.Destroy(source);
                 Cache[cacheKey] = circular;
                 CacheWriteTimeUtc[cacheKey] = fileTicks;
+                CacheUserName[cacheKey] = userName;
                 return circular;
             }
             catch (System.Exception e)
@@ -85,7 +87,8 @@ namespace DecipheringMaster.View
             var stale = new List<string>();
             foreach (KeyValuePair<string, long> pair in CacheWriteTimeUtc)
             {
-                string path = AvatarDirectory.FindAvatarFile(pair.Key, pair.Key);
+                CacheUserName.TryGetValue(pair.Key, out string userName);
+                string path = AvatarDirectory.FindAvatarFile(pair.Key, userName ?? pair.Key);
                 if (string.IsNullOrEmpty(path) || ReadWriteTicks(path) != pair.Value)
                     stale.Add(pair.Key);
             }
@@ -98,6 +101,7 @@ namespace DecipheringMaster.View
                     Object.Destroy(tex);
                 Cache.Remove(key);
                 CacheWriteTimeUtc.Remove(key);
+                CacheUserName.Remove(key);
             }
         }
 

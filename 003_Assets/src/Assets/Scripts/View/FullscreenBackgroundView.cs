@@ -50,6 +50,12 @@ namespace DecipheringMaster.View
             RefreshBackgroundTexture();
         }
 
+        private void OnEnable()
+        {
+            EnsureBackgroundCanvas();
+            RefreshBackgroundTexture();
+        }
+
         private void OnDisable()
         {
             if (_canvas == null)

@@ -131,6 +131,11 @@ namespace DecipheringMaster.View
                     _drainTimer -= EffectiveDrainInterval();
                     SpawnPopUp(_pending.Dequeue());
                 }
+
+                if (_pending.Count == 0)
+                {
+                    _drainTimer = Mathf.Min(_drainTimer, EffectiveDrainInterval());
+                }
             }
 
             CullEntries(unscaled);

@@ -86,6 +86,12 @@ namespace DecipheringMaster.View
                 return;
             }
 
+            if (_tcpSource != null)
+            {
+                RestartDanmakuListener();
+                return;
+            }
+
             _tcpSource = new TcpLiveMessageSource(GameSettings.ListenPort, null, true);
             _tcpSource.UnparsedLineReceived += OnUnparsedLine;
             _tcpSource.ClientConnectionChanged += OnClientConnectionChanged;

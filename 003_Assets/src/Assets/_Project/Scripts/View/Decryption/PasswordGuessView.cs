@@ -155,6 +155,7 @@ namespace DecipheringMaster.View
                     if (_currentAttempt.IsCorrect)
                     {
                         _slotCorrect[idx] = true;
+                        _slotWrongFlash[idx] = false;
                         GameAudioPlayer.Instance?.TryPlayUnlockResult(true);
                     }
                     else
