@@ -44,8 +44,8 @@ namespace DecipheringMaster.Game
         private int _revealedLootCount;
         private bool _picking;
         private LiveMessage _pickWinner;
-        private System.Collections.Generic.List<PlacedItem> _pendingPickTargets;
-        private System.Collections.Generic.List<PlacedItem> _picked;
+        private List<PlacedItem> _pendingPickTargets;
+        private List<PlacedItem> _picked;
         private int _picksTarget;
         private int _pickedScore;
         private LimitedItemKind? _forcedLimitedThisRound;
@@ -69,7 +69,7 @@ namespace DecipheringMaster.Game
         public event Action<UnboxLootGenerator.LootItem, int, int> UnboxItemRevealed;
         public event Action<SettlementInfo> RoundSettled;
         public event Action<RoundInfo> RoundEnded;
-        public event Action<LiveMessage, System.Collections.Generic.IReadOnlyList<int>, int> AutoDecryptionResolved;
+        public event Action<LiveMessage, IReadOnlyList<int>, int> AutoDecryptionResolved;
         public event Action<LiveMessage, int, bool> ChatGuessResolved;
         public event Action<int, LiveMessage, Action> DecryptionSucceeded;
         public event Action<int> PickingStarted;
@@ -307,7 +307,7 @@ namespace DecipheringMaster.Game
             while (_attemptQueue.Count > 0)
             {
                 var pending = _attemptQueue.Dequeue();
-                int slot = pending.ExplicitTargetSlot;
+                int slot = pending.TargetSlot;
                 if (slot < 0 || slot >= SlotCount || _slotFilled[slot])
                 {
                     continue;
@@ -536,14 +536,14 @@ namespace DecipheringMaster.Game
         {
             RefreshGiftTableBeforeHandle?.Invoke();
             string resolvedGiftName = GiftTable.ResolveGiftName(message.GiftName);
-            int wearAttempts = GiftTable.AttemptsForGift(message.GiftName, message.GiftCount);
-            if (wearAttempts <= 0)
+            int giftAttempts = GiftTable.AttemptsForGift(message.GiftName, message.GiftCount);
+            if (giftAttempts <= 0)
             {
                 return;
             }
 
-            GiftBoostReceived?.Invoke(new GiftBoostNotice(message, resolvedGiftName, wearAttempts));
-            AddGiftBalance(message, wearAttempts, resolvedGiftName);
+            GiftBoostReceived?.Invoke(new GiftBoostNotice(message, resolvedGiftName, giftAttempts));
+            AddGiftBalance(message, giftAttempts, resolvedGiftName);
             DrainGiftBalances();
         }
 
@@ -610,20 +610,20 @@ namespace DecipheringMaster.Game
                         continue;
                     }
 
-                    bool enqueuedForKey = false;
+                    bool correctForKey = false;
                     while (capacity > 0 && balance.Attempts > 0 && RoundActive && !AllSlotsFilled())
                     {
-                        bool enqueued;
-                        if (!TryEnqueueOneGiftAttempt(balance.Sender, balance.ResolvedGiftName, out enqueued))
+                        bool correct;
+                        if (!TryEnqueueOneGiftAttempt(balance.Sender, balance.ResolvedGiftName, out correct))
                         {
                             break;
                         }
 
                         balance.Attempts--;
                         capacity--;
-                        if (enqueued)
+                        if (correct)
                         {
-                            enqueuedForKey = true;
+                            correctForKey = true;
                         }
 
                         if (balance.Attempts <= 0)
@@ -633,7 +633,7 @@ namespace DecipheringMaster.Game
                         }
                     }
 
-                    if (enqueuedForKey)
+                    if (correctForKey)
                     {
                         return;
                     }
@@ -820,7 +820,7 @@ namespace DecipheringMaster.Game
                 GiftName = giftName,
                 GiftAttemptsAdded = giftAttemptsAdded,
                 Compress = compress,
-                ExplicitTargetSlot = targetSlot
+                TargetSlot = targetSlot
             });
             TryStartNextAttempt();
             return true;
@@ -928,13 +928,13 @@ namespace DecipheringMaster.Game
             if (_boardFactory != null)
             {
                 _board = _boardFactory(_forcedLimitedThisRound);
-                bool forcedRoll = _forcedLimitedThisRound.HasValue && FindLimitedPlacedItem(_forcedLimitedThisRound.Value) != null;
-                if (!forcedRoll)
+                bool forcedLimitedOnBoard = _forcedLimitedThisRound.HasValue && FindLimitedPlacedItem(_forcedLimitedThisRound.Value) != null;
+                if (!forcedLimitedOnBoard)
                 {
                     _forcedLimitedThisRound = null;
                 }
 
-                _recordLimitedBoardSpawn?.Invoke(forcedRoll);
+                _recordLimitedBoardSpawn?.Invoke(forcedLimitedOnBoard);
             }
             else
             {
@@ -1060,7 +1060,7 @@ namespace DecipheringMaster.Game
             }
 
             var targets = _revealSelector.SelectTargets(_board, _pickWinner, want);
-            _pendingPickTargets = targets == null ? new System.Collections.Generic.List<PlacedItem>() : new System.Collections.Generic.List<PlacedItem>(targets);
+            _pendingPickTargets = targets == null ? new List<PlacedItem>() : new List<PlacedItem>(targets);
             EnsureForcedLimitedInPickTargets(want);
         }
 
@@ -1152,7 +1152,7 @@ namespace DecipheringMaster.Game
         private void FinishRoundFromBoard(int totalValue)
         {
             _phase = GamePhase.Settling;
-            System.Collections.Generic.List<ContributionEntry> contributions = BuildSettlementContributions(totalValue);
+            List<ContributionEntry> contributions = BuildSettlementContributions(totalValue);
             var settlement = new SettlementInfo(_password, totalValue, TierForValue(totalValue), contributions, CurrentRound);
             RoundSettled?.Invoke(settlement);
             _phase = GamePhase.Decrypting;
@@ -1229,9 +1229,9 @@ namespace DecipheringMaster.Game
             FinishRoundFromBoard(_pendingLoot.TotalValue);
         }
 
-        private System.Collections.Generic.List<ContributionEntry> BuildSettlementContributions(int totalValue)
+        private List<ContributionEntry> BuildSettlementContributions(int totalValue)
         {
-            var list = new System.Collections.Generic.List<ContributionEntry>();
+            var list = new List<ContributionEntry>();
             foreach (var pair in _contributions)
             {
                 long coins = (long)totalValue * pair.Value.SlotsCracked / SlotCount;
@@ -1388,7 +1388,7 @@ namespace DecipheringMaster.Game
             public string GiftName;
             public int GiftAttemptsAdded;
             public bool Compress;
-            public int ExplicitTargetSlot;
+            public int TargetSlot;
         }
 
         private sealed class GiftBalance
