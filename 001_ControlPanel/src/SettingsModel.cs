@@ -117,8 +117,7 @@ public static class SettingsStore
     public static void Save(SettingsData data)
     {
         Directory.CreateDirectory(Dir);
-        var json = JsonSerializer.Serialize(data, Options);
-        File.WriteAllText(FilePath, json);
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(data, Options));
     }
 
     private static readonly JsonSerializerOptions Options = new()
