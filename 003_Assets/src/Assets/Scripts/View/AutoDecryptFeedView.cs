@@ -47,14 +47,14 @@ namespace DecipheringMaster.View
         {
             int n = guesses != null ? guesses.Count : 0;
             bool hit = successIndex >= 0 && successIndex < n;
-            int tid = hit ? guesses[successIndex] : (n > 0 ? guesses[n - 1] : 0);
+            int guess = hit ? guesses[successIndex] : (n > 0 ? guesses[n - 1] : 0);
             string who = string.IsNullOrEmpty(sender.UserName) ? "观众" : sender.UserName;
             string src = sender.Kind == LiveEventKind.Gift
                 ? $"{sender.GiftName}×{Mathf.Max(1, sender.GiftCount)}"
                 : $"点赞×{Mathf.Max(1, sender.GiftCount)}";
             string line = hit
-                ? $"✓ {who} · {src} 尝试 {tid:00} · 破译成功"
-                : $"{who} · {src} 破译 {n} 次 · 最后尝试 {tid:00}";
+                ? $"✓ {who} · {src} 尝试 {guess:00} · 破译成功"
+                : $"{who} · {src} 破译 {n} 次 · 最后尝试 {guess:00}";
             _entries.Insert(0, new Entry { Text = line, Success = hit, Age = 0f });
             if (_entries.Count > MaxShown)
                 _entries.RemoveRange(MaxShown, _entries.Count - MaxShown);

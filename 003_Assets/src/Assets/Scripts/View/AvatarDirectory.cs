@@ -38,17 +38,16 @@ namespace DecipheringMaster.View
                 return _cachedCandidates;
 
             string cwd = Directory.GetCurrentDirectory();
-            string dataPath = Application.dataPath;
-            string assetsDir = Path.GetDirectoryName(dataPath);
-            string projectRoot = string.IsNullOrEmpty(assetsDir) ? null : Path.GetDirectoryName(assetsDir);
+            string dataParent = Path.GetDirectoryName(Application.dataPath);
+            string dataGrandparent = string.IsNullOrEmpty(dataParent) ? null : Path.GetDirectoryName(dataParent);
 
             var list = new List<string>();
             foreach (string extra in ExtraSearchDirectories)
                 AddUnique(list, extra);
 
-            AddUnique(list, projectRoot != null ? Path.Combine(projectRoot, "avatars") : null);
+            AddUnique(list, dataGrandparent != null ? Path.Combine(dataGrandparent, "avatars") : null);
             AddUnique(list, Path.Combine(cwd, "..", "avatars"));
-            AddUnique(list, assetsDir != null ? Path.Combine(assetsDir, "avatars") : null);
+            AddUnique(list, dataParent != null ? Path.Combine(dataParent, "avatars") : null);
             AddUnique(list, Path.Combine(cwd, "avatars"));
 
             _cachedCandidates = list.ToArray();

@@ -50,8 +50,7 @@ namespace DecipheringMaster.View
             try
             {
                 source = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                byte[] bytes = File.ReadAllBytes(path);
-                if (!source.LoadImage(bytes, false))
+                if (!source.LoadImage(File.ReadAllBytes(path), false))
                 {
                     Object.Destroy(source);
                     return GetFallback();

@@ -90,10 +90,9 @@ namespace DecipheringMaster.View
                 return;
             }
 
-            var sender = attempt.Sender;
             _pending.Enqueue(new PendingPop
             {
-                Sender = sender,
+                Sender = attempt.Sender,
                 Letter = attempt.Letter,
                 Success = attempt.IsCorrect,
                 SlotIndex = attempt.TargetSlot,

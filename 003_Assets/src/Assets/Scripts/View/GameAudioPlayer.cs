@@ -180,8 +180,7 @@ namespace DecipheringMaster.View
                 return false;
             }
             StopSearchSequence();
-            AudioClip clip = _searchClips[Random.Range(0, _searchClips.Length)];
-            _searchSource.clip = clip;
+            _searchSource.clip = _searchClips[Random.Range(0, _searchClips.Length)];
             _searchSource.Play();
             return true;
         }

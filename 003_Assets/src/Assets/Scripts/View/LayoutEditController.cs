@@ -45,7 +45,7 @@ namespace DecipheringMaster.View
             var e = Event.current;
             HandleMouse(e);
 
-            if (e.type != UnityEngine.EventType.Repaint)
+            if (e.type != EventType.Repaint)
                 return;
 
             EnsureResources();
@@ -66,16 +66,16 @@ namespace DecipheringMaster.View
         {
             switch (e.type)
             {
-                case UnityEngine.EventType.MouseDown:
+                case EventType.MouseDown:
                 {
                     if (e.button == 1)
                     {
-                        int hc = HitTest(e.mousePosition);
-                        if (hc >= 0)
+                        int resetHit = HitTest(e.mousePosition);
+                        if (resetHit >= 0)
                         {
-                            LayoutAuthoring.Current?.ResetRuntime(_panels[hc].Key);
+                            LayoutAuthoring.Current?.ResetRuntime(_panels[resetHit].Key);
                             LayoutAuthoring.Current?.SaveRuntime();
-                            if (_resizing == hc) _resizing = -1;
+                            if (_resizing == resetHit) _resizing = -1;
                             e.Use();
                         }
                         break;
@@ -101,7 +101,7 @@ namespace DecipheringMaster.View
                     break;
                 }
 
-                case UnityEngine.EventType.MouseDrag:
+                case EventType.MouseDrag:
                     if (e.button != 0 || _active < 0) break;
                     var delta = e.mousePosition - _dragStartMouse;
 
@@ -126,12 +126,12 @@ namespace DecipheringMaster.View
                     else
                         r = new Rect(r.x + delta.x, r.y + delta.y, r.width, r.height);
 
-                    var panels = _panels[_active];
-                    LayoutAuthoring.Current?.SetPixelRuntime(panels.Key, ClampToScreen(r));
+                    var panel = _panels[_active];
+                    LayoutAuthoring.Current?.SetPixelRuntime(panel.Key, ClampToScreen(r));
                     e.Use();
                     break;
 
-                case UnityEngine.EventType.MouseUp:
+                case EventType.MouseUp:
                     if (e.button != 0) break;
                     bool wasDragging = _dragging;
                     int active = _active;

@@ -1,7 +1,6 @@
 using DecipheringMaster.Game;
 using DecipheringMaster.Items;
 using DecipheringMaster.Leaderboards;
-using DecipheringMaster.View;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,7 +25,7 @@ namespace DecipheringMaster.View
 
         private static Texture2D _white;
         private readonly Dictionary<string, Texture2D> _guideIconCache = new Dictionary<string, Texture2D>();
-        private GUIStyle _titleStyle, _rankStyle, _nameStyle, _scoreStyle, _hudGift;
+        private GUIStyle _titleStyle, _rankStyle, _nameStyle, _scoreStyle, _hudGiftStyle;
 
         private static readonly Color PanelBackground = new Color(0.03f, 0.05f, 0.04f, 0.88f);
         private static readonly Color PanelBorder     = new Color(0.93f, 0.78f, 0.34f, 0.55f);
@@ -95,7 +94,7 @@ namespace DecipheringMaster.View
             float y = panel.y + pad;
             float w = panel.width - side * 2f;
             float rowH = Mathf.Min((panel.yMax - pad - y) / rules.Count, panel.height * 0.102f);
-            _hudGift.fontSize = Mathf.Clamp(Mathf.RoundToInt(rowH * 0.40f), 8, 18);
+            _hudGiftStyle.fontSize = Mathf.Clamp(Mathf.RoundToInt(rowH * 0.40f), 8, 18);
 
             for (int i = 0; i < rules.Count; i++)
             {
@@ -107,7 +106,7 @@ namespace DecipheringMaster.View
 
         /// <summary>一行礼物说明：图标（带运动条纹）+ 文字；strikePhase 让不同档位初相不同。</summary>
         private void DrawGiftHudRow(float x, float y, float width, float rowH, Texture2D icon,
-            string suffix, float strikePhase)
+            string text, float strikePhase)
         {
             float itemH = rowH * 0.88f;
             float nameX = x;
@@ -120,7 +119,7 @@ namespace DecipheringMaster.View
                 nameX = iconRect.xMax + Mathf.Max(4f, rowH * 0.12f);
             }
 
-            DrawHudLabel(new Rect(nameX, y, width - (nameX - x), rowH), suffix, _hudGift);
+            DrawHudLabel(new Rect(nameX, y, width - (nameX - x), rowH), text, _hudGiftStyle);
         }
 
         /// <summary>条纹绕图标中心转动（整体 matrix 旋转）。</summary>
@@ -303,15 +302,15 @@ namespace DecipheringMaster.View
                 };
                 StripBackground(_scoreStyle);
             }
-            if (_hudGift == null)
+            if (_hudGiftStyle == null)
             {
-                _hudGift = new GUIStyle(GUI.skin.label)
+                _hudGiftStyle = new GUIStyle(GUI.skin.label)
                 {
                     alignment = TextAnchor.MiddleLeft,
                     fontStyle = FontStyle.Bold,
                     wordWrap = false,
                 };
-                StripBackground(_hudGift);
+                StripBackground(_hudGiftStyle);
             }
         }
 

@@ -42,7 +42,7 @@ namespace DecipheringMaster.View
         private float _accessGrantedAge;
         private Action _accessGrantedComplete;
         private static Texture2D _white;
-        private GUIStyle _slotLetter;
+        private GUIStyle _slotLetterStyle;
         private GUIStyle _bannerStyle;
         private GUIStyle _accessStyle;
 
@@ -73,12 +73,12 @@ namespace DecipheringMaster.View
             Unbind();
         }
 
-        private void OnRoundStarted(RoundInfo a)
+        private void OnRoundStarted(RoundInfo _)
         {
             _roundPowered = false;
         }
 
-        private void OnPasswordGenerated(string a)
+        private void OnPasswordGenerated(string _)
         {
             ResetVisuals();
             _powerOnAge = 0;
@@ -301,16 +301,16 @@ namespace DecipheringMaster.View
             {
                 char ch = _controller.GetSlotLetter(index);
                 if (!filled && !correct) ch = '?';
-                _slotLetter.fontSize = Mathf.Max(16, (int)(rect.height * 0.62f));
+                _slotLetterStyle.fontSize = Mathf.Max(16, (int)(rect.height * 0.62f));
                 Color txtColor = correct ? MachineGreenGlow : MachineGreen * 0.4f;
                 if (correct && _phase == AnimPhase.SlotFeedback && _currentAttempt != null &&
                     _currentAttempt.IsCorrect && _currentAttempt.TargetSlot == index)
                 {
                     float pop = 1f + 0.25f * (1f - Mathf.Clamp01(_phaseAge / 0.3f));
-                    _slotLetter.fontSize = Mathf.RoundToInt(_slotLetter.fontSize * pop);
+                    _slotLetterStyle.fontSize = Mathf.RoundToInt(_slotLetterStyle.fontSize * pop);
                     txtColor = MachineGreen;
                 }
-                DrawGlowLabel(rect, ch.ToString(), _slotLetter, txtColor);
+                DrawGlowLabel(rect, ch.ToString(), _slotLetterStyle, txtColor);
             }
         }
 
@@ -321,8 +321,8 @@ namespace DecipheringMaster.View
             Vector2 pos = Vector2.Lerp(_flyStart, _flyEnd, t);
             float sz = Screen.height * 0.06f;
             Rect r = new Rect(pos.x - sz * 0.5f, pos.y - sz * 0.5f, sz, sz);
-            _slotLetter.fontSize = Mathf.Max(20, (int)(sz * 0.7f));
-            DrawGlowLabel(r, _flyingLetter.ToString(), _slotLetter, MachineGreen);
+            _slotLetterStyle.fontSize = Mathf.Max(20, (int)(sz * 0.7f));
+            DrawGlowLabel(r, _flyingLetter.ToString(), _slotLetterStyle, MachineGreen);
         }
 
         private void DrawPowerOnScan(Rect machine, float progress)
@@ -405,9 +405,9 @@ namespace DecipheringMaster.View
                 _white.SetPixel(0, 0, Color.white);
                 _white.Apply();
             }
-            if (_slotLetter == null)
+            if (_slotLetterStyle == null)
             {
-                _slotLetter = new GUIStyle(GUI.skin.label)
+                _slotLetterStyle = new GUIStyle(GUI.skin.label)
                 {
                     alignment = TextAnchor.MiddleCenter,
                     fontStyle = FontStyle.Bold,

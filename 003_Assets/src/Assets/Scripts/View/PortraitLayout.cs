@@ -104,10 +104,10 @@ namespace DecipheringMaster.View
 
         private static Rect DecryptionGuidePanelDefault(float w, float h)
         {
-            Rect board = LeaderboardPanelDefault(w, h);
+            Rect leaderboard = LeaderboardPanelDefault(w, h);
             float gap = Mathf.Max(8f, w * 0.02f);
             float m = MarginOf(w);
-            return new Rect(m, board.y, board.x - m - gap, board.height);
+            return new Rect(m, leaderboard.y, leaderboard.x - m - gap, leaderboard.height);
         }
 
         private static Rect PasswordBandDefault(float w, float h)
@@ -158,17 +158,17 @@ namespace DecipheringMaster.View
         {
             float m = MarginOf(w);
             float y = h * 0.26f;
-            float pangelH = h * 0.24f;
-            return new Rect(m, y, w - m * 2f, pangelH);
+            float panelH = h * 0.24f;
+            return new Rect(m, y, w - m * 2f, panelH);
         }
 
         private static Rect LootSearchAreaDefault(float w, float h)
         {
             float m = MarginOf(w);
-            float bottomY = h * 0.515f;
-            float bottomBottomMargin = Mathf.Max(m, h * 0.045f);
-            float topY = h - bottomBottomMargin;
-            return new Rect(m, bottomY, w - m * 2f, Mathf.Max(0f, topY - bottomY));
+            float topY = h * 0.515f;
+            float bottomMargin = Mathf.Max(m, h * 0.045f);
+            float bottomY = h - bottomMargin;
+            return new Rect(m, topY, w - m * 2f, Mathf.Max(0f, bottomY - topY));
         }
     }
 }

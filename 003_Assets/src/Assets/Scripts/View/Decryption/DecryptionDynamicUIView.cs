@@ -417,7 +417,7 @@ namespace DecipheringMaster.View.Decryption
 
         private IEnumerator PlayGuessAttemptAnimation(DecryptAttempt attempt)
         {
-            AutoGuessStep?.Invoke(attempt.Sender, (int)attempt.Letter, attempt.IsCorrect);
+            AutoGuessStep?.Invoke(attempt.Sender, attempt.Letter, attempt.IsCorrect);
 
             EnsureFlyingGuess();
 
@@ -545,15 +545,14 @@ namespace DecipheringMaster.View.Decryption
             float baseFeedback = isCorrect ? _correctHoldDuration : _wrongFlashDuration;
             float baseTotal = baseFly + baseImp + baseBurst + baseFeedback;
             if (baseTotal <= 0.001f) baseTotal = 1f;
-            float sum = budget / baseTotal;
+            float scale = budget / baseTotal;
 
-            float speed = AvatarFlySpeed;
-            float inv = 1f / speed;
+            float inv = 1f / AvatarFlySpeed;
             return new AttemptAnimTiming(
-                Mathf.Max(_minFlyDuration * inv, baseFly * sum * inv),
-                Mathf.Max(_minPhaseDuration * inv, baseImp * sum * inv),
-                Mathf.Max(_minPhaseDuration, baseBurst * sum),
-                Mathf.Max(_minPhaseDuration, baseFeedback * sum));
+                Mathf.Max(_minFlyDuration * inv, baseFly * scale * inv),
+                Mathf.Max(_minPhaseDuration * inv, baseImp * scale * inv),
+                Mathf.Max(_minPhaseDuration, baseBurst * scale),
+                Mathf.Max(_minPhaseDuration, baseFeedback * scale));
         }
 
         private static float TotalBacklogDuration(int count)
@@ -637,7 +636,7 @@ namespace DecipheringMaster.View.Decryption
             letterRt.anchoredPosition = new Vector2(FlyingLetterLead, 0f);
             letterRt.sizeDelta = new Vector2(78f, 78f);
             _flyingLetter.outlineWidth = 0.22f;
-            _flyingLetter.outlineColor = (Color32)new Color(0f, 0.55f, 0.28f, 0.9f);
+            _flyingLetter.outlineColor = new Color(0f, 0.55f, 0.28f, 0.9f);
 
             var avatarRootGo = new GameObject("Avatar", typeof(RectTransform));
             avatarRootGo.transform.SetParent(_flyingRoot, false);
