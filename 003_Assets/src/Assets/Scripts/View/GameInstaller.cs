@@ -110,8 +110,7 @@ namespace DecipheringMaster.View
             _board = createBoard(null);
 
             // —— 直播源:由 ClientLiveBootstrap 提供 ——
-            ILiveMessageSource source;
-            source = ClientLiveBootstrap.EnsureMessageSource();
+            ILiveMessageSource source = ClientLiveBootstrap.EnsureMessageSource();
             _tcpSource = ClientLiveBootstrap.Instance?.TcpSource;
             _likeThrottle = ClientLiveBootstrap.Instance?.LikeThrottle;
             AvatarTextureProvider.LogSearchPathsOnce();
